@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Threading;
+using KCAIService;
+using RENMETO.Util;
+using Xunit;
+
+namespace Tests.KCAIService
+{
+    public class KCAutoImportServiceTests
+    {
+        /// <summary>
+        /// Calls OnStart and OnStop as the service host does.
+        /// </summary>
+        private class HostedService : KCAutoImportService
+        {
+            public void Start()
+            {
+                this.OnStart(new string[0]);
+            }
+
+            public void Stop()
+            {
+                this.OnStop();
+            }
+        }
+
+        private static readonly string logPath = Path.Combine(KcEnv.AppRootPath, "Capture.log");
+
+        private static string WaitForLog(string line)
+        {
+            for (int i = 0; i < 100 && !(File.Exists(logPath) && File.ReadAllText(logPath).Contains(line)); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return File.Exists(logPath) ? File.ReadAllText(logPath) : "";
+        }
+
+        [Fact]
+        public void StartLaunchesCaptureInAutoImportModeAndStopShutsItDown()
+        {
+            File.Delete(logPath);
+            HostedService service = new HostedService();
+
+            service.Start();
+            Assert.Contains("args: -AIService", WaitForLog("args: -AIService"));
+
+            service.Stop();
+            Assert.Contains("message: shutdown", WaitForLog("message: shutdown"));
+        }
+
+        [Fact]
+        public void StartWithoutCaptureLaunchesNothing()
+        {
+            string capturePath = Path.Combine(KcEnv.AppRootPath, "Capture.exe");
+            File.Delete(logPath);
+            File.Move(capturePath, capturePath + ".away");
+            try
+            {
+                new HostedService().Start();
+                Thread.Sleep(1000);
+                Assert.False(File.Exists(logPath));
+            }
+            finally
+            {
+                File.Move(capturePath + ".away", capturePath);
+            }
+        }
+    }
+}
