@@ -69,7 +69,7 @@ namespace SelsaVio
             }
             else if (IIS.IISManagerHelper.Version == IISVersion.V7)
             {
-                var im = manager as IIS.IISV7Manager;
+                var im = manager as IIS.IISV8Manager;
                 if (im.IsWebDAVInstalled())
                 {
                     im.EnableWebDAV(site);
@@ -104,7 +104,7 @@ namespace SelsaVio
         {
             if (IIS.IISManagerHelper.Version == IISVersion.V7)
             {
-                var im = manager as IIS.IISV7Manager;
+                var im = manager as IIS.IISV8Manager;
                 if (im.IsWebDAVInstalled())
                 {
                     im.GainWebDAVAnynomsAccess(site, vDir);

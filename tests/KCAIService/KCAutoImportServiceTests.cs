@@ -14,12 +14,12 @@ namespace Tests.KCAIService
         /// </summary>
         private class HostedService : KCAutoImportService
         {
-            public void Start()
+            public void StartService()
             {
                 this.OnStart(new string[0]);
             }
 
-            public void Stop()
+            public void StopService()
             {
                 this.OnStop();
             }
@@ -42,10 +42,10 @@ namespace Tests.KCAIService
             File.Delete(logPath);
             HostedService service = new HostedService();
 
-            service.Start();
+            service.StartService();
             Assert.Contains("args: -AIService", WaitForLog("args: -AIService"));
 
-            service.Stop();
+            service.StopService();
             Assert.Contains("message: shutdown", WaitForLog("message: shutdown"));
         }
 
@@ -57,7 +57,7 @@ namespace Tests.KCAIService
             File.Move(capturePath, capturePath + ".away");
             try
             {
-                new HostedService().Start();
+                new HostedService().StartService();
                 Thread.Sleep(1000);
                 Assert.False(File.Exists(logPath));
             }

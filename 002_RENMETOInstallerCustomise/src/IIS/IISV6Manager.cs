@@ -92,6 +92,28 @@ namespace RENMETO.Installer.Customise.IIS
             return result;
         }
 
+        /// <summary>
+        /// Enables the web service extension of that name on the W3SVC node.
+        /// </summary>
+        public void EnableWebExtension(string name)
+        {
+            string metaBaseRootPath = IISManagerBase.CreateMetaPath(null, IISManagerBase.w3svcMetabasePath);
+
+            try
+            {
+                using (DirectoryEntry w3svc = new DirectoryEntry(metaBaseRootPath))
+                {
+                    w3svc.Invoke("EnableWebServiceExtension", name);
+                }
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Trace.WriteLine(e.Message);
+                Console.Out.WriteLine(e.Message);
+                Console.Out.WriteLine(e.StackTrace);
+            }
+        }
+
         #endregion
 
 

@@ -180,7 +180,7 @@ namespace RENMETO.Installer.Customise.IIS
 
             try
             {
-                using (DirectoryEntry friendlySiteNameFinderDk = new DirectoryEntry(site))
+                using (DirectoryEntry friendlySiteNameFinderDk = new DirectoryEntry(IISManagerBase.CreateMetaPath(null, site)))
                 {
                     return friendlySiteNameFinderDk.Properties["ServerComment"][0].ToString();
                 }

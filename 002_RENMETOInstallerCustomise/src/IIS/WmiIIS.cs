@@ -300,13 +300,22 @@ namespace RENMETO.Installer.Customise.IIS
             }
         }
 
+		/// <summary>
+		/// Deletes the virtual directory at wmiPath under the site W3SVC/serverID, such as "Root/Docs".
+		/// </summary>
 		public bool DeleteVirtualDir(
 			string serverID, 
 			string wmiPath)
 		{
 			try
 			{
-				
+				ManagementObject vdir =
+					new ManagementObject(
+						_scope,
+						new ManagementPath("IIsWebVirtualDir='W3SVC/" + serverID + "/" + wmiPath + "'"),
+						null);
+				System.Diagnostics.Trace.WriteLine("Deleting..." + vdir.Path);
+				vdir.Delete();
 				return true;
 			}
 			catch (Exception e)

@@ -6,10 +6,11 @@ namespace RENMETO.Installer.Customise.IIS.Interface
     public enum IISVersion
     {
         Unknown,
-        IISV5,
-        IISV6,
-        IISV7,
-        IISV8,
-        IISV10
+        V5,
+        V6,
+        V7,
+        V8,
+        V8_5,
+        V10
     }
 }

@@ -1,0 +1,72 @@
+using System;
+using System.Xml;
+using RENMETO.Installer.Customise.IIS;
+using RENMETO.Installer.Customise.IIS.Interface;
+using Xunit;
+
+namespace Tests.RENMETOInstallerCustomise
+{
+    public class IISTests
+    {
+        private const string InetStp = @"SOFTWARE\Microsoft\InetStp";
+
+        [Theory]
+        [InlineData(6, 0, IISVersion.V6, typeof(IISV6Manager))]
+        [InlineData(7, 5, IISVersion.V7, typeof(IISV8Manager))]
+        [InlineData(8, 5, IISVersion.V8_5, typeof(IISV8Manager))]
+        [InlineData(null, null, IISVersion.Unknown, typeof(IISV6Manager))]
+        public void VersionAndManagerFollowInetStp(int? major, int? minor, IISVersion expected, Type managerType)
+        {
+            TestMachine.SetKey(InetStp, null);
+            if (major != null)
+            {
+                TestMachine.SetKey(InetStp, "MajorVersion", major, "MinorVersion", minor);
+            }
+
+            Assert.Equal(expected, IISManagerHelper.Version);
+            IIISManager manager = IISManagerHelper.CreateManager();
+            Assert.IsType(managerType, manager);
+            Assert.Equal(expected, manager.Version);
+        }
+
+        [Theory]
+        [InlineData(1, true)]
+        [InlineData(0, false)]
+        public void ComponentChecksReadTheRegistry(int installed, bool expected)
+        {
+            TestMachine.SetKey(InetStp, "MajorVersion", installed * 10);
+            TestMachine.SetKey(InetStp + @"\Components", "WebDAV", installed, "WindowsAuthentication", installed, "Metabase", installed);
+            TestMachine.SetKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.0\Setup\Windows Communication Foundation", "HTTPActivation", installed);
+
+            Assert.Equal(expected, IISComponentQuery.IsIISInstalled());
+            Assert.Equal(expected, IISComponentQuery.IsWebDAVInstalled());
+            Assert.Equal(expected, IISComponentQuery.IsWindowsAuthenticationInstalled());
+            Assert.Equal(expected, IISComponentQuery.IsIIS6CompatibilityInstalled());
+            Assert.Equal(expected, IISComponentQuery.IsWCFInstalled());
+        }
+
+        [Fact]
+        public void WebDAVEditsLandInApplicationHostConfig()
+        {
+            TestMachine.SetKey(InetStp, "MajorVersion", 8, "MinorVersion", 5);
+            TestMachine.NewApplicationHostConfig();
+            IISV8Manager manager = (IISV8Manager)IISManagerHelper.CreateManager();
+
+            // The metabase can't be read here, so the friendly site name is empty.
+            manager.EnableWebDAV("W3SVC/1");
+            manager.GainWebDAVAnynomsAccess("W3SVC/1", "NESUploads");
+            XmlDocument config = new XmlDocument();
+            config.Load(TestMachine.ApplicationHostConfig);
+            Assert.Equal("true", config.SelectSingleNode("/configuration/system.webServer/webdav/authoring/@enabled").Value);
+            XmlElement rule = (XmlElement)config.SelectSingleNode("/configuration/location[@path='/NESUploads']/system.webServer/webdav/authoringRules/add");
+            Assert.Equal("*", rule.GetAttribute("users"));
+            Assert.Equal("*", rule.GetAttribute("path"));
+            Assert.Equal("Read, Write, Source", rule.GetAttribute("access"));
+
+            manager.RemoveWebDAVAnynomsAccess("W3SVC/1", "NESUploads");
+            config.Load(TestMachine.ApplicationHostConfig);
+            Assert.Null(config.SelectSingleNode("/configuration/location"));
+            Assert.NotNull(config.SelectSingleNode("/configuration/system.webServer/webdav/authoring"));
+        }
+    }
+}
