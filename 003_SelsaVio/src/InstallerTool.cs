@@ -195,12 +195,12 @@ namespace SelsaVio
             }
             // On x86 only Server 2012 passes. The x64 list covers 2003 through 2012, and client
             // editions never pass here.
-            if (platform == Platform.x86)
+            if (platform == Platform.X86)
             {
                 if (version == WindowsVersion.WindowsServer2012)
                     return BOOL_TRUE;
             }
-            else if (platform == Platform.x64)
+            else if (platform == Platform.X64)
             {
                 if (version == WindowsVersion.WindowsServer2003
                     || version == WindowsVersion.WindowsServer2003r2

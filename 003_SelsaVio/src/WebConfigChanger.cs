@@ -307,6 +307,7 @@ namespace SelsaVio
                         httpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                         httpBinding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.None;
                         httpBinding.Security.Transport.Realm = "";
+                        bindSection.WSHttpBinding.Bindings.Add(httpBinding);
                     }
                 }
                 #endregion

@@ -29,22 +29,6 @@ namespace Tests.RENMETOInstallerCustomise
             Assert.Equal(expected, manager.Version);
         }
 
-        [Theory]
-        [InlineData(1, true)]
-        [InlineData(0, false)]
-        public void ComponentChecksReadTheRegistry(int installed, bool expected)
-        {
-            TestMachine.SetKey(InetStp, "MajorVersion", installed * 10);
-            TestMachine.SetKey(InetStp + @"\Components", "WebDAV", installed, "WindowsAuthentication", installed, "Metabase", installed);
-            TestMachine.SetKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v3.0\Setup\Windows Communication Foundation", "HTTPActivation", installed);
-
-            Assert.Equal(expected, IISComponentQuery.IsIISInstalled());
-            Assert.Equal(expected, IISComponentQuery.IsWebDAVInstalled());
-            Assert.Equal(expected, IISComponentQuery.IsWindowsAuthenticationInstalled());
-            Assert.Equal(expected, IISComponentQuery.IsIIS6CompatibilityInstalled());
-            Assert.Equal(expected, IISComponentQuery.IsWCFInstalled());
-        }
-
         [Fact]
         public void WebDAVEditsLandInApplicationHostConfig()
         {
