@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using RENMETO.Installer.Customise.IIS.Interface;
 using RENMETO.Installer.Customise;
 using RENMETO.Installer.Customise.InstallHelper;
@@ -18,7 +19,7 @@ namespace SelsaVio
         private readonly Platform platform = KcOSInfoHelper.GetOSPlatform();
 
         private readonly string userName = "KCPNEServiceUser";
-        private readonly string password = "<service-account-password>";
+        private readonly string password = System.Web.Security.Membership.GeneratePassword(24, 4);
         private string site;
         private string appPoolName;
 
@@ -85,9 +86,8 @@ namespace SelsaVio
                 }
             }
 
-            // The service account is created with a fixed name and password and added to
-            // Administrators. DeleteUser passes the same name and password, so the two must stay
-            // in step.
+            // The service account is created with a fixed name and a password made anew for each
+            // install, and added to Administrators. DeleteUser passes the same name.
             ServiceInstallHelper.CreateNewUser(userName, "Velneto Capture Pro Network Edition Service Account", password, new string[] { "Administrators" });
 
             // The profile is created right after the account so that the account has a profile
@@ -227,12 +227,11 @@ namespace SelsaVio
                     SetupIIS();
                 InstallASPNETVDir(app, strkcsnedashboardVDir, false);
 
-                // grant permission to "everyone" on cache folder
+                // grant permission to the worker process account on cache folder
                 string appDataFolder = Path.Combine(strkcsnedashboardVDir, "App_Data");
-                // S-1-1-0 is the well-known Everyone SID. Translating it gives the localized group
-                // name, and the true flag grants Full Control on App_Data.
-                SecurityIdentifier securityIdEveryone = new SecurityIdentifier("S-1-1-0");
-                var accountName = securityIdEveryone.Translate(typeof(NTAccount)).ToString();
+                // GetWPUser gives the localized name of the account the IIS worker processes run
+                // as, and the true flag grants it Full Control on App_Data.
+                var accountName = ServiceInstallHelper.GetWPUser();
                 //2011-09-16: set it to be full control
                 ServiceInstallHelper.ModifyFolderPermission(appDataFolder, accountName, true);
             }
@@ -316,10 +315,9 @@ namespace SelsaVio
                     SetupIIS();
                 InstallASPNETVDir(app, strlicenseserviceVDir, false);
 
-                // grant permission to "everyone" on cache folder
+                // grant permission to the worker process account on cache folder
                 string appDataFolder = Path.Combine(strlicenseserviceVDir, "App_Data");
-                SecurityIdentifier securityIdEveryone = new SecurityIdentifier("S-1-1-0");
-                var accountName = securityIdEveryone.Translate(typeof(NTAccount)).ToString();
+                var accountName = ServiceInstallHelper.GetWPUser();
                 //2011-09-16: set it to be full control
                 ServiceInstallHelper.ModifyFolderPermission(appDataFolder, accountName, true);
 
@@ -456,7 +454,7 @@ namespace SelsaVio
             // removed, so every other connection string in the file is left as it was. Comment
             // nodes are skipped because they cannot be cast to XmlElement. A missing
             // connectionStrings section makes connectionNode null, and the loop then throws.
-            foreach (XmlNode node in connectionNode.ChildNodes)
+            foreach (XmlNode node in connectionNode.ChildNodes.Cast<XmlNode>().ToList())
             {
                 if (node.NodeType != XmlNodeType.Comment
                     && ((XmlElement)node).GetAttribute("name") == "AMWServices.Properties.Settings.AccuranceConnectionString")
@@ -616,7 +614,10 @@ namespace SelsaVio
                 string strlicenseserviceVDir = Path.Combine(IIS.IISManagerHelper.RootPath, app);
 
                 manager.RemoveVirtualDirectory(site, app, appPoolName);
-                Directory.Delete(strlicenseserviceVDir, true);
+                if (Directory.Exists(strlicenseserviceVDir))
+                {
+                    Directory.Delete(strlicenseserviceVDir, true);
+                }
 
                 // The browser temp folder is created only by the license service install, so it is
                 // removed only here.

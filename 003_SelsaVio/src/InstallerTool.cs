@@ -93,11 +93,13 @@ namespace SelsaVio
         /// </summary>
         public int GetOS(ref string osName)
         {
-            var mosFind = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-
-            // Takes the first WMI row's Caption. With no rows the name falls back to "Unknown".
-            object caption = mosFind.Get().Cast<ManagementObject>().Select(mo => mo.GetPropertyValue("Caption")).FirstOrDefault();
-            osName = caption != null ? caption.ToString() : "Unknown";
+            using (var mosFind = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection rows = mosFind.Get())
+            {
+                // Takes the first WMI row's Caption. With no rows the name falls back to "Unknown".
+                object caption = rows.Cast<ManagementObject>().Select(mo => mo.GetPropertyValue("Caption")).FirstOrDefault();
+                osName = caption != null ? caption.ToString() : "Unknown";
+            }
 
             // "Microsoft Windows Server 2012" becomes "Windows Server 2012" for display.
             osName = osName.Replace("Microsoft ", "");
@@ -315,7 +317,8 @@ namespace SelsaVio
             {
                 try
                 {
-                    strWWWRoot = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp").GetValue("PathWWWRoot").ToString();
+                    using (RegistryKey inetStp = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                        strWWWRoot = inetStp.GetValue("PathWWWRoot").ToString();
                 }
                 catch (Exception ex) { }
             }

@@ -22,9 +22,10 @@ namespace SelsaVio
             string[] path = Directory.GetDirectories(root);
             foreach (string aryEachFolder in path)
             {
-                // This result is not used. A folder with no web.config is still opened through the
-                // mapped path, and Save then writes a config file there.
+                // A folder with no web.config is skipped, so Save writes no config file there.
                 string[] aryFile = Directory.GetFiles(aryEachFolder, "web.config");
+                if (aryFile.Length == 0)
+                    continue;
                 string strConfigPath = aryEachFolder + @"\web.config";
 
                 try
@@ -129,10 +130,9 @@ namespace SelsaVio
                     {
                         try
                         {
-                            // The foreach cast throws on the first element that is not
-                            // ServiceMetadataPublishingElement. The empty catch swallows that, so
-                            // elements after it in the same pass are skipped.
-                            foreach (ServiceMetadataPublishingElement publish in behav)
+                            // Only the metadata publishing element is changed; the other
+                            // extension elements of the behavior are passed over.
+                            foreach (ServiceMetadataPublishingElement publish in behav.OfType<ServiceMetadataPublishingElement>())
                             {
                                 if (!publish.HttpsGetEnabled)
                                 {
@@ -176,8 +176,8 @@ namespace SelsaVio
 
                 BindingsSection bindSection = serviceModel.Bindings;
                 // The name is kept only if a custom binding named exactly customBindingHttps
-                // exists. Otherwise it stays empty, and custom-binding endpoints below get an
-                // empty configuration.
+                // exists. Otherwise it stays empty, and custom-binding endpoints below keep their
+                // configuration.
                 foreach (CustomBindingElement candidate in serviceModel.Bindings.CustomBinding.Bindings)
                 {
                     if (candidate.Name == "customBindingHttps")
@@ -188,12 +188,12 @@ namespace SelsaVio
 
                 foreach (BindingCollectionElement colle in bindSection.BindingCollections)
                 {
-                    // Applies only when there are no configured custom bindings. If basic bindings
-                    // already exist, only the name is set and nothing is added, so endpoints then
-                    // reference TransportSecurity by name alone.
+                    // Applies only when there are no configured custom bindings. If a basic binding
+                    // named TransportSecurity already exists, only the name is set and nothing is
+                    // added, so endpoints then reference that binding.
                     if (colle.BindingName == "basicHttpBinding" && bindSection.CustomBinding.ConfiguredBindings.Count == 0)
                     {
-                        if (bindSection.BasicHttpBinding.ConfiguredBindings.Count > 0)
+                        if (bindSection.BasicHttpBinding.ContainsKey("TransportSecurity"))
                         {
                             httpBinding.Name = "TransportSecurity";
                         }
@@ -255,7 +255,7 @@ namespace SelsaVio
                         {
                             adr.BindingConfiguration = httpBinding.Name;
                         }
-                        else if (adr.Binding == "customBinding")
+                        else if (adr.Binding == "customBinding" && unNamedBindingName != "")
                         {
                             adr.BindingConfiguration = unNamedBindingName;
                         }
@@ -303,11 +303,16 @@ namespace SelsaVio
                     if (colle.BindingName == "wsHttpBinding" && bindSection.WSHttpBinding.ConfiguredBindings.Count > 0)
                     {
                         httpBinding.Name = "WSHttpBinding_IWCFOutputGuardService";
+                        // A binding of that name already there is switched in place; else the new
+                        // one is added.
+                        if (bindSection.WSHttpBinding.ContainsKey(httpBinding.Name))
+                            httpBinding = bindSection.WSHttpBinding.Bindings[httpBinding.Name];
+                        else
+                            bindSection.WSHttpBinding.Bindings.Add(httpBinding);
                         httpBinding.Security.Mode = SecurityMode.Transport;
                         httpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
                         httpBinding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.None;
                         httpBinding.Security.Transport.Realm = "";
-                        bindSection.WSHttpBinding.Bindings.Add(httpBinding);
                     }
                 }
                 #endregion

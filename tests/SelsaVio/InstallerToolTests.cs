@@ -1,6 +1,9 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.ServiceModel.Configuration;
 using System.Threading;
 using System.Xml;
 using RENMETO.Util;
@@ -91,6 +94,14 @@ namespace Tests.SelsaVio
     </services>
   </system.serviceModel>
 </configuration>");
+            // A config that has a basic binding of its own gets TransportSecurity beside it.
+            string adminConfig = Path.Combine(wwwRoot, "KCSNEAdminService", "web.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(adminConfig));
+            File.WriteAllText(adminConfig,
+@"<configuration><system.serviceModel>
+  <bindings><basicHttpBinding><binding name='large' maxReceivedMessageSize='1000000' /></basicHttpBinding></bindings>
+  <services><service name='Admin.Service'><endpoint address='' binding='basicHttpBinding' contract='Admin.IService' /></service></services>
+</system.serviceModel></configuration>");
             TestMachine.SetKey(InetStp, "PathWWWRoot", wwwRoot);
 
             new InstallerTool().ModifyWebConfigurationFileHTTPS();
@@ -100,6 +111,34 @@ namespace Tests.SelsaVio
             Assert.Equal("https://localhost/KCSNEAdminService/NEServerService.svc", Attribute(config, "//client/endpoint/@address"));
             Assert.Equal("TransportSecurity", Attribute(config, "//services/service/endpoint/@bindingConfiguration"));
             Assert.Equal("Transport", Attribute(config, "//bindings/basicHttpBinding/binding[@name='TransportSecurity']/security/@mode"));
+
+            config = LoadXml(adminConfig);
+            Assert.Equal("TransportSecurity", Attribute(config, "//services/service/endpoint/@bindingConfiguration"));
+            Assert.Equal("Transport", Attribute(config, "//bindings/basicHttpBinding/binding[@name='TransportSecurity']/security/@mode"));
+            Assert.Equal("1000000", Attribute(config, "//basicHttpBinding/binding[@name='large']/@maxReceivedMessageSize"));
+        }
+
+        [Fact]
+        public void RewriteRulesPassOverWhatTheyDoNotChange()
+        {
+            string path = Path.Combine(TestMachine.Root, "rules.config");
+            File.WriteAllText(path,
+@"<configuration><system.serviceModel>
+  <behaviors><serviceBehaviors><behavior name='b'><serviceDebug /><serviceMetadata httpGetEnabled='true' /></behavior></serviceBehaviors></behaviors>
+  <bindings><customBinding><binding name='binary'><httpTransport /></binding></customBinding></bindings>
+  <services><service name='S'><endpoint address='' binding='customBinding' bindingConfiguration='binary' contract='IS' /></service></services>
+</system.serviceModel></configuration>");
+            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = path }, ConfigurationUserLevel.None);
+            ServiceModelSectionGroup serviceModel = ServiceModelSectionGroup.GetSectionGroup(config);
+
+            // Checked in memory: Mono's Save drops behavior extensions and sections left unchanged.
+            WebConfigChanger.ModifyBehaviorSection(config, serviceModel);
+            WebConfigChanger.ModifyBindingServiceSection(config, serviceModel);
+
+            ServiceMetadataPublishingElement publish = serviceModel.Behaviors.ServiceBehaviors[0].OfType<ServiceMetadataPublishingElement>().Single();
+            Assert.True(publish.HttpsGetEnabled);
+            Assert.False(publish.HttpGetEnabled);
+            Assert.Equal("binary", serviceModel.Services.Services[0].Endpoints[0].BindingConfiguration);
         }
 
         [Fact]
@@ -128,6 +167,16 @@ namespace Tests.SelsaVio
             Assert.Equal("Transport", Attribute(config, "//wsHttpBinding/binding[@name='WSHttpBinding_IWCFOutputGuardService']/security/@mode"));
             Assert.Null(config.SelectSingleNode("//service/endpoint[@address='mex']"));
             Assert.Equal("https://localhost:443/OutputGuardService/", Attribute(config, "//baseAddresses/add/@baseAddress"));
+
+            // A binding of that name already there is switched in place and keeps its settings.
+            File.WriteAllText(folder + "KCOutputGuardService.exe.config",
+@"<configuration><system.serviceModel>
+  <bindings><wsHttpBinding><binding name='WSHttpBinding_IWCFOutputGuardService' maxReceivedMessageSize='1000000' /></wsHttpBinding></bindings>
+</system.serviceModel></configuration>");
+            new InstallerTool().ModifyOutputServiceWebConfigurationFile(folder);
+            config = LoadXml(folder + "KCOutputGuardService.exe.config");
+            Assert.Equal("Transport", Attribute(config, "//wsHttpBinding/binding/security/@mode"));
+            Assert.Equal("1000000", Attribute(config, "//wsHttpBinding/binding/@maxReceivedMessageSize"));
         }
 
         [Fact]
