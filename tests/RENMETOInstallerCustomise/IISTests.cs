@@ -36,12 +36,13 @@ namespace Tests.RENMETOInstallerCustomise
             TestMachine.NewApplicationHostConfig();
             IISV8Manager manager = (IISV8Manager)IISManagerHelper.CreateManager();
 
-            // The metabase can't be read here, so the friendly site name is empty.
+            // The metabase can't be read here, so the friendly site name is empty, and WebDAV is
+            // not enabled for the whole server in its place.
             manager.EnableWebDAV("W3SVC/1");
             manager.GainWebDAVAnynomsAccess("W3SVC/1", "NESUploads");
             XmlDocument config = new XmlDocument();
             config.Load(TestMachine.ApplicationHostConfig);
-            Assert.Equal("true", config.SelectSingleNode("/configuration/system.webServer/webdav/authoring/@enabled").Value);
+            Assert.Null(config.SelectSingleNode("/configuration/system.webServer/webdav/authoring"));
             XmlElement rule = (XmlElement)config.SelectSingleNode("/configuration/location[@path='/NESUploads']/system.webServer/webdav/authoringRules/add");
             Assert.Equal("*", rule.GetAttribute("users"));
             Assert.Equal("*", rule.GetAttribute("path"));
@@ -50,7 +51,20 @@ namespace Tests.RENMETOInstallerCustomise
             manager.RemoveWebDAVAnynomsAccess("W3SVC/1", "NESUploads");
             config.Load(TestMachine.ApplicationHostConfig);
             Assert.Null(config.SelectSingleNode("/configuration/location"));
-            Assert.NotNull(config.SelectSingleNode("/configuration/system.webServer/webdav/authoring"));
+        }
+
+        [Fact]
+        public void MetabaseFailuresAreTracedAndAnsweredWithTheFallback()
+        {
+            TestMachine.SetKey(InetStp, "MajorVersion", 6, "MinorVersion", 0);
+            IISV6Manager manager = (IISV6Manager)IISManagerHelper.CreateManager();
+
+            // The metabase can't be reached here; its errors carry no inner exception.
+            Assert.Equal("Unknown", manager.IISVersion);
+            Assert.False(manager.IsVirtualDirectoryExist("W3SVC/1", "NESUploads"));
+            manager.AddVirtualDirectory("W3SVC/1", "NESUploads", TestMachine.Root, null);
+            manager.EnableVirtualDirectoryWrite("W3SVC/1", "NESUploads", null);
+            manager.RemoveApplication("W3SVC/1", "NESUploads");
         }
     }
 }

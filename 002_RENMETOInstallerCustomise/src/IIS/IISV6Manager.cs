@@ -48,13 +48,13 @@ namespace RENMETO.Installer.Customise.IIS
                 {
                     System.Diagnostics.Trace.WriteLine(e.Message);
                     System.Diagnostics.Trace.WriteLine(e.FileName);
-                    System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                    System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                     System.Diagnostics.Trace.WriteLine(e.StackTrace);
                 }  
                 catch (Exception e)
                 {
                     System.Diagnostics.Trace.WriteLine(e.Message);
-                    System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                    System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                     System.Diagnostics.Trace.WriteLine(e.StackTrace);
                 }
 
@@ -168,7 +168,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
             }
         }
@@ -190,7 +190,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
 
             }
@@ -227,9 +227,11 @@ namespace RENMETO.Installer.Customise.IIS
                     tempFolder.Properties["AppIsolated"][0] = 0;
                     tempFolder.Properties["FrontPageWeb"][0] = 0;
                     tempFolder.Properties["AccessNoPhysicalDir"][0] = false;
-                    tempFolder.Properties["AccessWrite"][0] = true;
-                    // The access flags are written here as one number, 547.
-                    tempFolder.Properties["AccessPermissions"][0] = 547;
+                    // Write access is left off here, so scripts can't be uploaded and run; the
+                    // callers that need it turn it on with EnableVirtualDirectoryWrite.
+                    tempFolder.Properties["AccessWrite"][0] = false;
+                    // The access flags are written here as one number, 545.
+                    tempFolder.Properties["AccessPermissions"][0] = 545;
 
                     // The same AuthFlags value, 5, is written by
                     // EnableVirtualDirectoryWindowsAuthentication.
@@ -242,7 +244,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
             }
 
@@ -268,7 +270,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
             }
         }
@@ -285,8 +287,8 @@ namespace RENMETO.Installer.Customise.IIS
             {
                 foreach (DirectoryEntry item in new DirectoryEntry(metaBaseRootPath).Children)
                 {
-                    // A child with no AppFriendlyName value throws here and ends the whole search.
-                    string name = item.Properties["AppFriendlyName"][0].ToString();
+                    // A child with no AppFriendlyName value gives "" and the search goes on.
+                    string name = Convert.ToString(item.Properties["AppFriendlyName"].Value);
                     if (name == app && IISManagerBase.StopApplication(item.Path))
                     {
                         // This rebuilds the entry's path from its parent path and its Name.
@@ -300,7 +302,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
             }
 
@@ -336,7 +338,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
             }
             return result;
@@ -358,7 +360,7 @@ namespace RENMETO.Installer.Customise.IIS
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                System.Diagnostics.Trace.WriteLine(e.InnerException.Message);
+                System.Diagnostics.Trace.WriteLine(e.InnerException?.Message);
                 System.Diagnostics.Trace.WriteLine(e.StackTrace);
             }
         }

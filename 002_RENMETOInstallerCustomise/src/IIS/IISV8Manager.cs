@@ -23,9 +23,13 @@ namespace RENMETO.Installer.Customise.IIS
         public void EnableWebDAV(string site)
         {
             // The WebDAV section is addressed by the site's display name (ServerComment), not by
-            // its metabase path. An empty result from GetFriendlySiteName makes the section
-            // resolve at server level instead of for one site.
+            // its metabase path. An empty result from GetFriendlySiteName would make the section
+            // resolve at server level instead of for one site, so nothing is changed then.
             string friendlySiteName = this.GetFriendlySiteName(site);
+            if (friendlySiteName.Length == 0)
+            {
+                return;
+            }
 
             try
             {

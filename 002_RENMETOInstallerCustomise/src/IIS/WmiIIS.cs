@@ -411,13 +411,15 @@ namespace RENMETO.Installer.Customise.IIS
                 ObjectQuery query =
                     new ObjectQuery(
                         "SELECT * FROM IIsWebServer");
-                ManagementObjectSearcher mgmtObjSearcher =
-                    new ManagementObjectSearcher(_scope, query);
-                ManagementObjectCollection objCol = mgmtObjSearcher.Get();
-                foreach (ManagementObject mgmtObject in objCol)
-                    if ((string)mgmtObject.Properties["Name"].Value == wmiPath)
-                        return true;
-                return false;
+                using (ManagementObjectSearcher mgmtObjSearcher =
+                    new ManagementObjectSearcher(_scope, query))
+                using (ManagementObjectCollection objCol = mgmtObjSearcher.Get())
+                {
+                    foreach (ManagementObject mgmtObject in objCol)
+                        if ((string)mgmtObject.Properties["Name"].Value == wmiPath)
+                            return true;
+                    return false;
+                }
             }
             catch (Exception e)
             {
