@@ -48,28 +48,32 @@ namespace KCAIService
         {
             // Get Command Line
             string commandLine = data as string;
+            // The application this thread started, watched through its own handle as well, since
+            // a search by name may not find it.
+            Process capture = null;
 
             try
             {
-                // WaitOne(Int32.MaxValue) waits up to 2147483647 ms, about 24.8 days, so the check
-                // repeats only on that timeout; a stop signal returns true and ends the loop.
+                // The check repeats each second, so an application that has exited is started
+                // again; a stop signal returns true and ends the loop.
                 do
                 {
-                    if (!FindProcess(commandLine))
+                    if ((capture == null || capture.HasExited) && !FindProcess(commandLine))
                     {
                         // Start Capture Pro
-                        Process.Start(commandLine, "-AIService");
+                        capture = Process.Start(commandLine, "-AIService");
                     }
                     else
                     {
                         Thread.Sleep(500);
                     }
                 }
-                while (!stopEvent.WaitOne(Int32.MaxValue));
+                while (!stopEvent.WaitOne(1000));
                 stopEvent.Reset();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Trace.WriteLine(e.Message);
             }
         }
 

@@ -45,8 +45,15 @@ namespace Tests.KCAIService
             service.StartService();
             Assert.Contains("args: -AIService", WaitForLog("args: -AIService"));
 
+            // Capture quitting by itself is launched again.
+            string response;
+            new KcNamedPipeClient("RENMETO_NP_ID", ".").SendMessage("shutdown", out response);
+            string relaunched = "message: shutdown" + Environment.NewLine + "args: -AIService";
+            Assert.Contains(relaunched, WaitForLog(relaunched));
+
             service.StopService();
-            Assert.Contains("message: shutdown", WaitForLog("message: shutdown"));
+            string stopped = relaunched + Environment.NewLine + "message: shutdown";
+            Assert.Contains(stopped, WaitForLog(stopped));
         }
 
         [Fact]
