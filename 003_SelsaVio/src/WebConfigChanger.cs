@@ -19,14 +19,14 @@ namespace SelsaVio
 
         public void WebConfigFileModify(string root)
         {
-            string[] path = Directory.GetDirectories(root);
-            foreach (string aryEachFolder in path)
+            string[] folders = Directory.GetDirectories(root);
+            foreach (string folder in folders)
             {
                 // A folder with no web.config is skipped, so Save writes no config file there.
-                string[] aryFile = Directory.GetFiles(aryEachFolder, "web.config");
+                string[] aryFile = Directory.GetFiles(folder, "web.config");
                 if (aryFile.Length == 0)
                     continue;
-                string strConfigPath = aryEachFolder + @"\web.config";
+                string strConfigPath = folder + @"\web.config";
 
                 try
                 {
@@ -62,9 +62,9 @@ namespace SelsaVio
             {
                 string strValue = "";
                 // AppSetting中的信息读取
-                foreach (var key in config.AppSettings.Settings)
+                foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
                 {
-                    string strkey = ((KeyValueConfigurationElement)key).Key;
+                    string strkey = setting.Key;
                     strValue = config.AppSettings.Settings[strkey].Value;
 
                     if (strValue.Contains("http://"))
@@ -90,18 +90,16 @@ namespace SelsaVio
         {
             try
             {
-                foreach (ChannelEndpointElement key in serviceModel.Client.Endpoints)
+                foreach (ChannelEndpointElement endpoint in serviceModel.Client.Endpoints)
                 {
                     // A localhost DNS identity is cleared so it cannot conflict with the name on
                     // the HTTPS certificate.
-                    if (key.Identity.Dns.Value == "localhost")
+                    if (endpoint.Identity.Dns.Value == "localhost")
                     {
-                        key.Identity.Dns.Value = "";
+                        endpoint.Identity.Dns.Value = "";
                     }
 
-                    Uri adr = new Uri(Regex.Replace(key.Address.ToString(), @"http://localhost:[0-9]+/", "https://localhost:443/"));
-
-                    key.Address = adr;
+                    endpoint.Address = new Uri(Regex.Replace(endpoint.Address.ToString(), @"http://localhost:[0-9]+/", "https://localhost:443/"));
                 }
             }
             catch (Exception e)
@@ -119,20 +117,20 @@ namespace SelsaVio
             try
             {
 
-                ServiceBehaviorElementCollection behavColl = serviceModel.Behaviors.ServiceBehaviors;
+                ServiceBehaviorElementCollection behaviors = serviceModel.Behaviors.ServiceBehaviors;
 
-                for (int i = 0; i < behavColl.Count; i++)
+                for (int i = 0; i < behaviors.Count; i++)
                 {
-                    ServiceBehaviorElement behav = behavColl[i];
+                    ServiceBehaviorElement behavior = behaviors[i];
                     // The outer loop repeats the inner loop once per extension element. Repeating
                     // it is harmless because the settings are idempotent.
-                    foreach (BehaviorExtensionElement local in behav)
+                    foreach (BehaviorExtensionElement extension in behavior)
                     {
                         try
                         {
                             // Only the metadata publishing element is changed; the other
                             // extension elements of the behavior are passed over.
-                            foreach (ServiceMetadataPublishingElement publish in behav.OfType<ServiceMetadataPublishingElement>())
+                            foreach (ServiceMetadataPublishingElement publish in behavior.OfType<ServiceMetadataPublishingElement>())
                             {
                                 if (!publish.HttpsGetEnabled)
                                 {
@@ -168,7 +166,7 @@ namespace SelsaVio
         public static void ModifyBindingServiceSection(Configuration config, ServiceModelSectionGroup serviceModel)
         {
             BasicHttpBindingElement httpBinding = new BasicHttpBindingElement();
-            string unNamedBindingName = "";
+            string customBindingHttpsName = "";
             #region Bindings
 
             try
@@ -182,16 +180,16 @@ namespace SelsaVio
                 {
                     if (candidate.Name == "customBindingHttps")
                     {
-                        unNamedBindingName = candidate.Name;
+                        customBindingHttpsName = candidate.Name;
                     }
                 }
 
-                foreach (BindingCollectionElement colle in bindSection.BindingCollections)
+                foreach (BindingCollectionElement collection in bindSection.BindingCollections)
                 {
                     // Applies only when there are no configured custom bindings. If a basic binding
                     // named TransportSecurity already exists, only the name is set and nothing is
                     // added, so endpoints then reference that binding.
-                    if (colle.BindingName == "basicHttpBinding" && bindSection.CustomBinding.ConfiguredBindings.Count == 0)
+                    if (collection.BindingName == "basicHttpBinding" && bindSection.CustomBinding.ConfiguredBindings.Count == 0)
                     {
                         if (bindSection.BasicHttpBinding.ContainsKey("TransportSecurity"))
                         {
@@ -208,14 +206,14 @@ namespace SelsaVio
 
                     // Every configured wsHttpBinding is switched to transport security with no
                     // client or proxy credentials.
-                    if (colle.BindingName == "wsHttpBinding" && bindSection.WSHttpBinding.ConfiguredBindings.Count > 0)
+                    if (collection.BindingName == "wsHttpBinding" && bindSection.WSHttpBinding.ConfiguredBindings.Count > 0)
                     {
-                        foreach (WSHttpBindingElement candi in bindSection.WSHttpBinding.Bindings)
+                        foreach (WSHttpBindingElement binding in bindSection.WSHttpBinding.Bindings)
                         {
-                            candi.Security.Mode = SecurityMode.Transport;
-                            candi.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
-                            candi.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.None;
-                            candi.Security.Transport.Realm = "";
+                            binding.Security.Mode = SecurityMode.Transport;
+                            binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+                            binding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.None;
+                            binding.Security.Transport.Realm = "";
                         }
                     }
                 }
@@ -236,28 +234,21 @@ namespace SelsaVio
                 // service section
                 ServicesSection section = serviceModel.Services;
 
-                ServiceEndpointElement adr;
-                int servicesSection = section.Services.Count;
-
-                for (int i = 0, servicesCount = servicesSection; i < servicesCount; i++)
+                for (int i = 0, servicesCount = section.Services.Count; i < servicesCount; i++)
                 {
                     for (int j = 0, endpointCount = section.Services[i].Endpoints.Count; j < endpointCount; j++)
                     {
-
-                        adr = section.Services[i].Endpoints[j];
-                        string uri;
-
-                        uri = adr.Address.ToString();
+                        ServiceEndpointElement endpoint = section.Services[i].Endpoints[j];
 
                         // Only basicHttpBinding endpoints with no binding configuration are
                         // redirected. Existing references are left as they are.
-                        if (adr.Binding == "basicHttpBinding" && adr.BindingConfiguration == "")
+                        if (endpoint.Binding == "basicHttpBinding" && endpoint.BindingConfiguration == "")
                         {
-                            adr.BindingConfiguration = httpBinding.Name;
+                            endpoint.BindingConfiguration = httpBinding.Name;
                         }
-                        else if (adr.Binding == "customBinding" && unNamedBindingName != "")
+                        else if (endpoint.Binding == "customBinding" && customBindingHttpsName != "")
                         {
-                            adr.BindingConfiguration = unNamedBindingName;
+                            endpoint.BindingConfiguration = customBindingHttpsName;
                         }
                     }
                 }
@@ -298,9 +289,9 @@ namespace SelsaVio
 
                 //wsHttpBinding
                 WSHttpBindingElement httpBinding = new WSHttpBindingElement();
-                foreach (BindingCollectionElement colle in bindSection.BindingCollections)
+                foreach (BindingCollectionElement collection in bindSection.BindingCollections)
                 {
-                    if (colle.BindingName == "wsHttpBinding" && bindSection.WSHttpBinding.ConfiguredBindings.Count > 0)
+                    if (collection.BindingName == "wsHttpBinding" && bindSection.WSHttpBinding.ConfiguredBindings.Count > 0)
                     {
                         httpBinding.Name = "WSHttpBinding_IWCFOutputGuardService";
                         // A binding of that name already there is switched in place; else the new
@@ -318,56 +309,54 @@ namespace SelsaVio
                 #endregion
 
                 #region Modify Service Section
-                ServicesSection serviceMode = serviceModel.Services;
-                ServiceEndpointElement adr;
-                int servicesSection = serviceMode.Services.Count;
-                for (int i = 0, servicesCount = servicesSection; i < servicesCount; i++)
+                ServicesSection section = serviceModel.Services;
+                int servicesCount = section.Services.Count;
+                for (int i = 0; i < servicesCount; i++)
                 {
-                    for (int j = 0, endpointCount = serviceMode.Services[i].Endpoints.Count; j < endpointCount; j++)
+                    for (int j = 0, endpointCount = section.Services[i].Endpoints.Count; j < endpointCount; j++)
                     {
-
-                        adr = serviceMode.Services[i].Endpoints[j];
-                        string uri = adr.Address.ToString();
-                        if (adr.Binding == "wsHttpBinding")
+                        ServiceEndpointElement endpoint = section.Services[i].Endpoints[j];
+                        string uri = endpoint.Address.ToString();
+                        if (endpoint.Binding == "wsHttpBinding")
                         {
-                            adr.BindingConfiguration = httpBinding.Name;
+                            endpoint.BindingConfiguration = httpBinding.Name;
                         }
                         // Removing the mex endpoint turns off metadata over that endpoint. j and
                         // the count are decremented so the next element, which shifts into slot j,
                         // is not skipped.
                         if (uri == "mex")
                         {
-                            serviceMode.Services[i].Endpoints.Remove(adr);// 无法显示服务的原数据
+                            section.Services[i].Endpoints.Remove(endpoint);// 无法显示服务的原数据
                             j--;
                             endpointCount--;
                         }
                     }
                 }
 
-                for (int i = 0, servicesCount = servicesSection; i < servicesCount; i++)
+                for (int i = 0; i < servicesCount; i++)
                 {
-                    BaseAddressElementCollection baseAddresses = serviceMode.Services[i].Host.BaseAddresses;
+                    BaseAddressElementCollection baseAddresses = section.Services[i].Host.BaseAddresses;
                     string uriStr = "";
                     int j = 0;
 
                     // Assigning through index j while enumerating does not add or remove items.
                     // Only localhost addresses with a port are moved to https on port 443.
-                    foreach (BaseAddressElement abAddress in baseAddresses)
+                    foreach (BaseAddressElement baseAddress in baseAddresses)
                     {
-                        uriStr = abAddress.BaseAddress.ToString();
+                        uriStr = baseAddress.BaseAddress.ToString();
                         uriStr = Regex.Replace(uriStr, @"http://localhost:[0-9]+/", "https://localhost:443/");
-                        serviceMode.Services[i].Host.BaseAddresses[j].BaseAddress = uriStr;
+                        section.Services[i].Host.BaseAddresses[j].BaseAddress = uriStr;
                         j++;
                     }
                 }
                 #endregion
 
-                foreach (ChannelEndpointElement key in serviceModel.Client.Endpoints)
+                foreach (ChannelEndpointElement endpoint in serviceModel.Client.Endpoints)
                 {
 
-                    if (key.Identity.Dns.Value == "localhost")
+                    if (endpoint.Identity.Dns.Value == "localhost")
                     {
-                        key.Identity.Dns.Value = "";
+                        endpoint.Identity.Dns.Value = "";
                     }
                 }
             }
