@@ -143,8 +143,8 @@ namespace RENMETO.Installer.Customise.IIS
         {
             string metaBaseVdirRootPath = IISManagerBase.CreateMetaPath(server, site);
 
-            using(DirectoryEntry tempFolder = new DirectoryEntry(metaBaseVdirRootPath + "/Root"))
-                return (tempFolder.NativeObject);
+            using(DirectoryEntry root = new DirectoryEntry(metaBaseVdirRootPath + "/Root"))
+                return root.NativeObject;
         }
 
 
@@ -214,30 +214,30 @@ namespace RENMETO.Installer.Customise.IIS
 
                 using (DirectoryEntry vdirRoot = new DirectoryEntry(metaBaseVdirRootPath))
                 {
-                    DirectoryEntry tempFolder = vdirRoot.Children.Add(vdir, "IIsWebVirtualDir");
-                    tempFolder.Properties["Path"][0] = path;
-                    tempFolder.Properties["AccessRead"][0] = true;
-                    tempFolder.Properties["EnableDirBrowsing"][0] = false;
-                    tempFolder.Properties["AccessScript"][0] = true;
+                    DirectoryEntry newVdir = vdirRoot.Children.Add(vdir, "IIsWebVirtualDir");
+                    newVdir.Properties["Path"][0] = path;
+                    newVdir.Properties["AccessRead"][0] = true;
+                    newVdir.Properties["EnableDirBrowsing"][0] = false;
+                    newVdir.Properties["AccessScript"][0] = true;
                     // A null app uses the vdir name as the application's friendly name.
-                    tempFolder.Properties["AppFriendlyName"][0] = (app == null) ? vdir : app;
+                    newVdir.Properties["AppFriendlyName"][0] = (app == null) ? vdir : app;
                     // AppRoot is the part of the new entry's ADSI path after the Root path. For a
                     // vdir "Docs" that is "/Docs".
-                    tempFolder.Properties["AppRoot"][0] = tempFolder.Path.Substring(metaBaseVdirRootPath.Length);
-                    tempFolder.Properties["AppIsolated"][0] = 0;
-                    tempFolder.Properties["FrontPageWeb"][0] = 0;
-                    tempFolder.Properties["AccessNoPhysicalDir"][0] = false;
+                    newVdir.Properties["AppRoot"][0] = newVdir.Path.Substring(metaBaseVdirRootPath.Length);
+                    newVdir.Properties["AppIsolated"][0] = 0;
+                    newVdir.Properties["FrontPageWeb"][0] = 0;
+                    newVdir.Properties["AccessNoPhysicalDir"][0] = false;
                     // Write access is left off here, so scripts can't be uploaded and run; the
                     // callers that need it turn it on with EnableVirtualDirectoryWrite.
-                    tempFolder.Properties["AccessWrite"][0] = false;
+                    newVdir.Properties["AccessWrite"][0] = false;
                     // The access flags are written here as one number, 545.
-                    tempFolder.Properties["AccessPermissions"][0] = 545;
+                    newVdir.Properties["AccessPermissions"][0] = 545;
 
                     // The same AuthFlags value, 5, is written by
                     // EnableVirtualDirectoryWindowsAuthentication.
-                    tempFolder.Properties["AuthFlags"][0] = 5;
+                    newVdir.Properties["AuthFlags"][0] = 5;
 
-                    tempFolder.CommitChanges();
+                    newVdir.CommitChanges();
 
                 }
             }
@@ -349,12 +349,12 @@ namespace RENMETO.Installer.Customise.IIS
         {
             try
             {
-                string metaBaseVdirRootPath = IISManagerBase.CreateMetaPath(null, site + "/Root/" + vdir);
+                string metaBaseVdirPath = IISManagerBase.CreateMetaPath(null, site + "/Root/" + vdir);
 
-                using (DirectoryEntry tempFolder = new DirectoryEntry(metaBaseVdirRootPath))
+                using (DirectoryEntry vdirEntry = new DirectoryEntry(metaBaseVdirPath))
                 {
-                    tempFolder.Properties["AuthFlags"][0] = 5;
-                    tempFolder.CommitChanges();
+                    vdirEntry.Properties["AuthFlags"][0] = 5;
+                    vdirEntry.CommitChanges();
                 }
             }
             catch (Exception e)
@@ -385,9 +385,9 @@ namespace RENMETO.Installer.Customise.IIS
         /// </summary>
         public void EnableVirtualDirectoryAnonymousAuthentication(string site, string vdir)
         {
-            string metaBaseVdirRootPath = IISManagerBase.CreateMetaPath(null, site + "/Root/" + vdir);
+            string metaBaseVdirPath = IISManagerBase.CreateMetaPath(null, site + "/Root/" + vdir);
 
-            using (DirectoryEntry directoryEntry = new DirectoryEntry(metaBaseVdirRootPath)){
+            using (DirectoryEntry directoryEntry = new DirectoryEntry(metaBaseVdirPath)){
                 directoryEntry.Properties["AuthFlags"].Value = (int) AuthenticationFlags.Anonymous;
                 directoryEntry.CommitChanges();
             }

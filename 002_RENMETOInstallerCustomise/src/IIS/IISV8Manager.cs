@@ -15,7 +15,6 @@ namespace RENMETO.Installer.Customise.IIS
         internal IISV8Manager(IISVersion version)
             : base(version)
         {
-            this.version = version;
         }
 
         #region WebDav misc functions
@@ -39,12 +38,10 @@ namespace RENMETO.Installer.Customise.IIS
 
                     // The section is looked up with the site name as location path, so the change
                     // applies to that site only.
-                    ConfigurationSection webDavAuoringSection = config.GetSection("system.webServer/webdav/authoring", friendlySiteName);
+                    ConfigurationSection webDavAuthoringSection = config.GetSection("system.webServer/webdav/authoring", friendlySiteName);
 
                     //Enables WebDAV authoring on the site we specified
-                    {
-                        webDavAuoringSection.Attributes["enabled"].Value = true;
-                    }
+                    webDavAuthoringSection.Attributes["enabled"].Value = true;
 
                     //Commits the Microsoft.Web.Administration changes
                     iisManager.CommitChanges();
@@ -75,10 +72,10 @@ namespace RENMETO.Installer.Customise.IIS
                     Configuration config = iisManager.GetApplicationHostConfiguration();
 
                     //Gets the Authoring Rules Section
-                    ConfigurationSection webDavAuoringRulesSection = config.GetSection("system.webServer/webdav/authoringRules", friendlySiteName + "/" + vdir);
+                    ConfigurationSection webDavAuthoringRulesSection = config.GetSection("system.webServer/webdav/authoringRules", friendlySiteName + "/" + vdir);
 
                     //Gets the Authoring Rules collection
-                    ConfigurationElementCollection authoringRulesCollection = webDavAuoringRulesSection.GetCollection();
+                    ConfigurationElementCollection authoringRulesCollection = webDavAuthoringRulesSection.GetCollection();
 
                     //Create a new Authoring Rule to be added
                     ConfigurationElement authoringRuleElement = authoringRulesCollection.CreateElement("add");
@@ -149,10 +146,10 @@ namespace RENMETO.Installer.Customise.IIS
             string metaBaseRootPath = IISManagerBase.CreateMetaPath(server, IISManagerBase.w3svcMetabasePath);
             try
             {
-                using (DirectoryEntry friendlySiteNameFinderDk = new DirectoryEntry(metaBaseRootPath))
+                using (DirectoryEntry w3svc = new DirectoryEntry(metaBaseRootPath))
                 {
 
-                    foreach (Object setting in friendlySiteNameFinderDk.Properties["WebSvcExtRestrictionList"])
+                    foreach (Object setting in w3svc.Properties["WebSvcExtRestrictionList"])
                     {
                         if (setting.ToString().ToUpper().IndexOf("WEBDAV.DLL") != -1)
                         {
@@ -184,9 +181,9 @@ namespace RENMETO.Installer.Customise.IIS
 
             try
             {
-                using (DirectoryEntry friendlySiteNameFinderDk = new DirectoryEntry(IISManagerBase.CreateMetaPath(null, site)))
+                using (DirectoryEntry siteEntry = new DirectoryEntry(IISManagerBase.CreateMetaPath(null, site)))
                 {
-                    return friendlySiteNameFinderDk.Properties["ServerComment"][0].ToString();
+                    return siteEntry.Properties["ServerComment"][0].ToString();
                 }
             }
             catch (Exception e)
