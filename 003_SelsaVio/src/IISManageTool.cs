@@ -15,7 +15,7 @@ namespace SelsaVio
     public class IISManageTool
     {
         private string websiteName = "Default Web Site";
-        private readonly IIISManager manager = RENMETO.Installer.Customise.IIS.IISManagerHelper.CreateManager();
+        private readonly IIISManager manager = IIS.IISManagerHelper.CreateManager();
         private readonly Platform platform = KcOSInfoHelper.GetOSPlatform();
 
         private readonly string userName = "KCPNEServiceUser";
@@ -221,14 +221,14 @@ namespace SelsaVio
                 appPoolName = string.IsNullOrEmpty(szappPoolName) ? "DefaultAppPool" : szappPoolName;
                 string app = string.IsNullOrEmpty(szappName) ? "KCSNEBatchMonService" : szappName;
 
-                string strkcsnedashboardVDir = Path.Combine(IIS.IISManagerHelper.RootPath, app);
+                string strkcsnebatchmonVDir = Path.Combine(IIS.IISManagerHelper.RootPath, app);
 
                 if (bInitIISEnv)
                     SetupIIS();
-                InstallASPNETVDir(app, strkcsnedashboardVDir, false);
+                InstallASPNETVDir(app, strkcsnebatchmonVDir, false);
 
                 // grant permission to the worker process account on cache folder
-                string appDataFolder = Path.Combine(strkcsnedashboardVDir, "App_Data");
+                string appDataFolder = Path.Combine(strkcsnebatchmonVDir, "App_Data");
                 // GetWPUser gives the localized name of the account the IIS worker processes run
                 // as, and the true flag grants it Full Control on App_Data.
                 var accountName = ServiceInstallHelper.GetWPUser();
@@ -534,10 +534,10 @@ namespace SelsaVio
                 appPoolName = string.IsNullOrEmpty(szappPoolName) ? "DefaultAppPool" : szappPoolName;
                 string app = string.IsNullOrEmpty(szappName) ? "KCSNEBatchMonService" : szappName;
 
-                string strkcsnedashboardVDir = Path.Combine(IIS.IISManagerHelper.RootPath, app);
+                string strkcsnebatchmonVDir = Path.Combine(IIS.IISManagerHelper.RootPath, app);
 
                 manager.RemoveVirtualDirectory(site, app, appPoolName);
-                Directory.Delete(strkcsnedashboardVDir, true);
+                Directory.Delete(strkcsnebatchmonVDir, true);
             }
             catch (Exception ex)
             {

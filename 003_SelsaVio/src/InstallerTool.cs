@@ -93,8 +93,8 @@ namespace SelsaVio
         /// </summary>
         public int GetOS(ref string osName)
         {
-            using (var mosFind = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
-            using (ManagementObjectCollection rows = mosFind.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection rows = searcher.Get())
             {
                 // Takes the first WMI row's Caption. With no rows the name falls back to "Unknown".
                 object caption = rows.Cast<ManagementObject>().Select(mo => mo.GetPropertyValue("Caption")).FirstOrDefault();
